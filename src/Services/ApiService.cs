@@ -321,7 +321,7 @@ namespace GarraRex.Orchestrator.Services
             }
         }
 
-        private static void SwitchDisplay(string mode)
+        public static void SwitchDisplay(string mode)
         {
             try
             {
