@@ -573,8 +573,8 @@ public partial class ControlPanelWindow : Window
         // values. A null message suppresses the confirmation box.
         SaveAllSettings(null);
         _kioskWindow = new MainWindow(true, this);
-        var resetApi = new ResetApi(_kioskWindow);
-        resetApi.Start();
+        var resetApi = new FirestoreService(_kioskWindow);
+        _ = resetApi.StartAsync();
         _kioskWindow.Show();
         _kioskRunning = true;
         StartLicenseTimer();
