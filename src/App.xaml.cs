@@ -13,6 +13,12 @@ public partial class App : Application
     /// </summary>
     protected override void OnStartup(StartupEventArgs e)
     {
+        // Debug level, so the UI tree that UiAutoClicker writes after a failed search is kept.
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Debug()
+            .WriteTo.File(Path.Combine(Config.LogPath, "orchestrator-.log"), rollingInterval: RollingInterval.Day)
+            .CreateLogger();
+
         DispatcherUnhandledException += (s, args) =>
         {
             Log.Error(args.Exception, "Unhandled exception");
