@@ -729,6 +729,12 @@ public partial class ControlPanelWindow : Window
             TxtLicenseDisplay.Text = TxtLicenseKey.Text;
             TxtBayDisplay.Text = "Bay " + TxtBayId.Text;
 
+            using (var run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            {
+                if (ChkStartWithWindows.IsChecked == true) run.SetValue(Config.CompanyName, $"\"{Environment.ProcessPath}\"");
+                else run.DeleteValue(Config.CompanyName, false);
+            }
+
             // Sync all settings to server
             _ = SyncSettingsToServer();
 
