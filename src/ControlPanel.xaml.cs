@@ -45,13 +45,11 @@ public partial class ControlPanelWindow : Window
         // arrays must keep the same length, because Nav_Click walks them with a single loop.
         _pages = new[] { Page0, Page1, Page2, Page3, Page4, Page5, Page6 };
 
+        // Hooked before LoadConfig, so the label shows the volume restored from config.
+        SliderGSProVol.ValueChanged += (s, e) => TxtGSProVol.Text = ((int)e.NewValue).ToString();
         LoadConfig();
         PopulateMachineInfo();
         LoadLogo();
-        // This hook is attached after LoadConfig, so the label keeps its XAML default of "0" until
-        // the slider next changes. The value restored from config is not reflected in the label at
-        // startup.
-        SliderGSProVol.ValueChanged += (s, e) => TxtGSProVol.Text = ((int)e.NewValue).ToString();
         // Runs without being awaited. Start stays disabled below until this call, Validate or
         // AttemptAutoStart gets a successful validate response. The timing holds because the await
         // inside AutoReconnect yields before BtnStart.IsEnabled = false runs.
@@ -314,9 +312,8 @@ public partial class ControlPanelWindow : Window
             TxtPlanExpiry.Text = expiry;
             if (expiry != "--" && DateTime.TryParse(expiry, out var exp))
             {
-                // TimeSpan.Days truncates, so an expiry 23 hours away gives 0 and shows EXPIRED.
-                // For example, 30.9 days left counts as 30 and shows yellow.
-                var days = (exp - DateTime.Now).Days;
+                // A part of a day counts as a day, so an expiry 23 hours away shows 1 day remaining.
+                var days = (int)Math.Ceiling((exp - DateTime.Now).TotalDays);
                 TxtPlanStatus.Text = days > 0 ? $"({days} days remaining)" : "EXPIRED";
                 TxtPlanStatus.Foreground = new SolidColorBrush(
                     days > 30 ? Color.FromRgb(16, 185, 129) :
@@ -470,9 +467,9 @@ public partial class ControlPanelWindow : Window
         if (dlg.ShowDialog() == true)
         {
             Directory.CreateDirectory(_logoDir);
-            // The extension follows the source file, so an older custom_logo with a different
-            // extension can sit beside the new one. GetCustomLogoPath then returns whichever file
-            // is listed first.
+            // The extension follows the source file, so the existing custom logo is removed first;
+            // otherwise GetCustomLogoPath could go on returning an older one.
+            if (GetCustomLogoPath() is string old) File.Delete(old);
             var dest = Path.Combine(_logoDir, "custom_logo" + Path.GetExtension(dlg.FileName));
             File.Copy(dlg.FileName, dest, true);
             LoadLogo();
@@ -487,8 +484,7 @@ public partial class ControlPanelWindow : Window
     }
 
     /// <summary>
-    /// Only the preview image is set. When no custom logo exists, the previous preview is not
-    /// cleared, so after a reset the old image stays until the next load finds a file.
+    /// Only the preview image is set. When no custom logo exists, the preview is cleared.
     /// </summary>
     private void LoadLogo()
     {
@@ -506,6 +502,7 @@ public partial class ControlPanelWindow : Window
                 img.EndInit();
                 ImgLogoPreview.Source = img;
             }
+            else ImgLogoPreview.Source = null;
         }
         catch { }
     }
