@@ -493,18 +493,26 @@ public partial class ControlPanelWindow : Window
             var custom = GetCustomLogoPath();
             if (custom != null && File.Exists(custom))
             {
-                var img = new System.Windows.Media.Imaging.BitmapImage();
-                img.BeginInit();
-                img.UriSource = new Uri(custom);
-                // OnLoad reads the whole file now and releases the handle, so the file can later
-                // be overwritten or deleted by upload and reset.
-                img.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-                img.EndInit();
-                ImgLogoPreview.Source = img;
+                ImgLogoPreview.Source = LoadLogoImage(custom);
             }
             else ImgLogoPreview.Source = null;
         }
         catch { }
+    }
+
+    /// <summary>
+    /// Also used by the kiosk window to show the same logo.
+    /// </summary>
+    public static System.Windows.Media.Imaging.BitmapImage LoadLogoImage(string path)
+    {
+        var img = new System.Windows.Media.Imaging.BitmapImage();
+        img.BeginInit();
+        img.UriSource = new Uri(path);
+        // OnLoad reads the whole file now and releases the handle, so the file can later
+        // be overwritten or deleted by upload and reset.
+        img.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+        img.EndInit();
+        return img;
     }
 
     private string? GetCustomLogoPath()

@@ -41,16 +41,7 @@ public partial class MainWindow : Window
         }
 
         var logo = ControlPanelWindow.GetCustomLogoPathStatic();
-        if (logo != null)
-        {
-            var img = new System.Windows.Media.Imaging.BitmapImage();
-            img.BeginInit();
-            img.UriSource = new Uri(logo);
-            // OnLoad releases the file, so the panel can replace the logo while the kiosk runs.
-            img.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            img.EndInit();
-            ImgLogo.Source = img;
-        }
+        if (logo != null) ImgLogo.Source = ControlPanelWindow.LoadLogoImage(logo);
     }
 
     /// <summary>
