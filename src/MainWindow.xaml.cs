@@ -24,6 +24,7 @@ public partial class MainWindow : Window
     private string _gsproExecutable = Config.GSProPath;
     private int _monitorIndex = Config.TargetMonitorIndex;
     private bool _stoppedByPanel;
+    private bool _closed;
 
     public MainWindow(bool kioskMode, ControlPanelWindow controlPanel)
     {
@@ -52,7 +53,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            SetStatus("Starting...");
+            TxtStatus.Text = "Starting...";
             var root = JsonDocument.Parse(File.ReadAllText(Config.ConfigFilePath)).RootElement;
             var paths = root.GetProperty("Paths");
             var gs = root.GetProperty("GSProSettings");
@@ -87,6 +88,8 @@ public partial class MainWindow : Window
             await StartUneekor();
             await StartGSPro();
 
+            // Kiosk mode was left during the boot: the services must not outlive the window.
+            if (_closed) return;
             Log.Information("Boot: starting services");
             _gsproService.Start();
             // Heartbeats and polls go on whatever the validation returns; it logs its own result.
@@ -94,12 +97,12 @@ public partial class MainWindow : Window
             _apiService.SetGSProService(_gsproService);
             _apiService.StartHeartbeat();
             _apiService.StartCommandPolling();
-            SetStatus("Ready");
+            TxtStatus.Text = "Ready";
         }
         catch (Exception ex)
         {
             Log.Error(ex, "Boot sequence failed");
-            SetStatus("Boot failed: " + ex.Message);
+            TxtStatus.Text = "Boot failed: " + ex.Message;
         }
     }
 
@@ -114,7 +117,7 @@ public partial class MainWindow : Window
         if (Process.GetProcessesByName(Config.UneekorLauncherProcess).Length > 0) return;
         try
         {
-            SetStatus("Starting launch monitor...");
+            TxtStatus.Text = "Starting launch monitor...";
             Log.Information("Starting {Path}", _uneekorLauncher);
             Process.Start(_uneekorLauncher);
             await UiAutoClicker.AutoClickStartNow(Config.UneekorLauncherProcess, Config.UneekorStartButtonName);
@@ -128,7 +131,7 @@ public partial class MainWindow : Window
         if (Process.GetProcessesByName("GSPro").Length > 0) return;
         try
         {
-            SetStatus("Starting GSPro...");
+            TxtStatus.Text = "Starting GSPro...";
             Log.Information("Starting {Path}", _gsproExecutable);
             var gspro = Process.Start(new ProcessStartInfo(_gsproExecutable)
             {
@@ -139,11 +142,6 @@ public partial class MainWindow : Window
             MonitorManager.PositionWindowOnMonitor(gspro.MainWindowHandle, _monitorIndex);
         }
         catch (Exception ex) { Log.Error(ex, "Failed to start {Path}", _gsproExecutable); }
-    }
-
-    private void SetStatus(string text)
-    {
-        TxtStatus.Text = text;
     }
 
     public async Task ForceQuitAll()
@@ -172,7 +170,7 @@ public partial class MainWindow : Window
         await ForceQuitAll();
         await StartUneekor();
         await StartGSPro();
-        SetStatus("Ready");
+        TxtStatus.Text = "Ready";
     }
 
     public Task PerformPCRestart()
@@ -234,6 +232,7 @@ public partial class MainWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
+        _closed = true;
         _apiService.Stop();
         _gsproService.Stop();
         // Closed by itself (the admin keys, Alt+F4), so the panel is told.
