@@ -22,6 +22,7 @@ public partial class ControlPanelWindow : Window
     private readonly StackPanel[] _pages;
     private JsonDocument? _currentConfig;
     private MainWindow? _kioskWindow;
+    private FirestoreService? _resetApi;
     private bool _kioskRunning;
     private System.Windows.Threading.DispatcherTimer? _licenseTimer;
     private bool _licenseValidated;
@@ -578,8 +579,8 @@ public partial class ControlPanelWindow : Window
         // values. A null message suppresses the confirmation box.
         SaveAllSettings(null);
         _kioskWindow = new MainWindow(true, this);
-        var resetApi = new FirestoreService(_kioskWindow);
-        _ = resetApi.StartAsync();
+        _resetApi = new FirestoreService(_kioskWindow);
+        _ = _resetApi.StartAsync();
         _kioskWindow.Show();
         _kioskRunning = true;
         StartLicenseTimer();
@@ -597,12 +598,14 @@ public partial class ControlPanelWindow : Window
     }
 
     /// <summary>
-    /// Also called by the kiosk window when it stops on its own. It resets the button and brings
-    /// the panel back to the front.
+    /// Also called by the kiosk window when it stops on its own. It stops the Firestore listener,
+    /// resets the button and brings the panel back to the front.
     /// </summary>
     public void OnKioskStopped()
     {
         _licenseTimer?.Stop();
+        _resetApi?.Stop();
+        _resetApi = null;
         _kioskRunning = false;
         _kioskWindow = null;
         BtnStart.Content = "▶  START KIOSK";
