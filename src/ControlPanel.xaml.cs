@@ -670,6 +670,11 @@ public partial class ControlPanelWindow : Window
         {
             var courseList = new List<string>();
             foreach (var c in LstCourses.Items) courseList.Add(c.ToString()!);
+            // Values that no control on this form edits are written back as the loaded file holds
+            // them. The fixed values below are used only where it has none.
+            var loaded = _currentConfig?.RootElement ?? default;
+            object Kept(JsonElement parent, string name, object fallback) =>
+                parent.ValueKind == JsonValueKind.Object && parent.TryGetProperty(name, out var value) ? value : fallback;
 
             var root = new
             {
@@ -694,7 +699,7 @@ public partial class ControlPanelWindow : Window
                     BlockDownloads = ChkBlockDownloads.IsChecked ?? false,
                     CourseWhitelist = courseList
                 },
-                Display = new { Mode = (CmbDisplayMode.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Extend", MonitorIndex = int.Parse((CmbMonitor.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "0"), BrowserZoom = (int)SliderGSProVol.Value },
+                Display = new { Mode = (CmbDisplayMode.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Extend", MonitorIndex = int.Parse((CmbMonitor.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "0"), BrowserZoom = Kept((JsonElement)Kept(loaded, "Display", default(JsonElement)), "BrowserZoom", 100) },
                 Startup = new { KioskOnStartup = ChkKioskOnStartup.IsChecked ?? false, StartWithWindows = ChkStartWithWindows.IsChecked ?? false },
                 Schedules = new
                 {
@@ -710,10 +715,10 @@ public partial class ControlPanelWindow : Window
                     IdleTimeoutEnabled = ChkIdleTimeout.IsChecked ?? false,
                     IdleTimeoutMinutes = (CmbIdleMinutes.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "30 min"
                 },
-                Session = new { IdleTimeoutMinutes = 10, TrialMinutes = 60, WarningMinutes = 15, ExtendMinutes = 60, ExtendWarningMinutes = 90 },
-                Reset = new { GSProShutdownDelayMs = 5050, UneekorShutdownDelayMs = 921 },
-                Security = new { EmergencyExitHotkey = "Ctrl+Shift+U" },
-                Watchdog = new
+                Session = Kept(loaded, "Session", new { IdleTimeoutMinutes = 10, TrialMinutes = 60, WarningMinutes = 15, ExtendMinutes = 60, ExtendWarningMinutes = 90 }),
+                Reset = Kept(loaded, "Reset", new { GSProShutdownDelayMs = 5050, UneekorShutdownDelayMs = 921 }),
+                Security = Kept(loaded, "Security", new { EmergencyExitHotkey = "Ctrl+Shift+U" }),
+                Watchdog = Kept(loaded, "Watchdog", new
                 {
                     ResetTime = "04:00",
                     PingIntervalMs = 180000,
