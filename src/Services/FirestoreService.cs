@@ -72,9 +72,10 @@ namespace GarraRex.Orchestrator.Services
                                     {
                                         // The restart flag is cleared first because the machine
                                         // may go down before a later step runs, and a flag left
-                                        // true would trigger again on the next start.
-                                        await ClearFlagInCloud(docRef, Config.FirestoreRestartField);
-                                        await _mainWindow.PerformPCRestart();
+                                        // true would trigger again on the next start. So the PC
+                                        // restarts only once the flag is cleared.
+                                        if (await ClearFlagInCloud(docRef, Config.FirestoreRestartField))
+                                            await _mainWindow.PerformPCRestart();
                                     }
                                     catch (Exception ex) { Log.Error(ex, "Unhandled exception intercepted during PC Restart Invoke"); }
                                 });
@@ -96,9 +97,9 @@ namespace GarraRex.Orchestrator.Services
 
         /// <summary>
         /// Errors are logged and swallowed, so a flag that fails to clear stays true and fires
-        /// again on the next snapshot.
+        /// again on the next snapshot. Returns whether the flag was cleared.
         /// </summary>
-        private async Task ClearFlagInCloud(DocumentReference docRef, string field)
+        private async Task<bool> ClearFlagInCloud(DocumentReference docRef, string field)
         {
             try
             {
@@ -108,10 +109,12 @@ namespace GarraRex.Orchestrator.Services
                 };
                 await docRef.UpdateAsync(updates);
                 Log.Information("Firestore flag {Field} cleared to FALSE", field);
+                return true;
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "FAILED to clear Firestore flag {Field}", field);
+                return false;
             }
         }
 
