@@ -24,6 +24,7 @@ public partial class ControlPanelWindow : Window
     private MainWindow? _kioskWindow;
     private FirestoreService? _resetApi;
     private bool _kioskRunning;
+    private bool _kioskStarting;
     private System.Windows.Threading.DispatcherTimer? _licenseTimer;
     private bool _licenseValidated;
     private System.Windows.Threading.DispatcherTimer? _notifTimer;
@@ -561,12 +562,16 @@ public partial class ControlPanelWindow : Window
 
     /// <summary>
     /// async void: exceptions after the await are not observed by the caller. The license is
-    /// checked against the server on every start, regardless of _licenseValidated.
+    /// checked against the server on every start, regardless of _licenseValidated. A call while
+    /// that check is pending or the kiosk runs does nothing, so only one kiosk window is started.
     /// </summary>
     public async void StartKioskMode()
     {
+        if (_kioskStarting || _kioskRunning) return;
         // Validate license before allowing kiosk
+        _kioskStarting = true;
         var licenseValid = await CheckLicenseValid();
+        _kioskStarting = false;
         if (!licenseValid)
         {
             MessageBox.Show("Cannot start Kiosk.\nLicense is invalid, expired, or deleted.",
@@ -728,7 +733,7 @@ public partial class ControlPanelWindow : Window
                     UneekorMaxLogSizeMB = 2048,
                     GlobalRestartHours = 24,
                     ApiKey = "YOUR_WATCHDOG_API_KEY"
-                }
+                })
             };
             var opts = new JsonSerializerOptions { WriteIndented = true };
             var json = JsonSerializer.Serialize(root, opts);
