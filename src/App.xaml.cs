@@ -44,7 +44,7 @@ public partial class App : Application
             {
                 // The document is parsed directly here rather than through a settings loader, and
                 // only Startup.KioskOnStartup is read.
-                var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(configPath));
+                using var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(configPath));
                 if (json.RootElement.TryGetProperty("Startup", out var startup) &&
                     startup.TryGetProperty("KioskOnStartup", out var kiosk))
                 {
