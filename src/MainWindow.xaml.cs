@@ -54,7 +54,8 @@ public partial class MainWindow : Window
         try
         {
             TxtStatus.Text = "Starting...";
-            var root = JsonDocument.Parse(File.ReadAllText(Config.ConfigFilePath)).RootElement;
+            using var settings = JsonDocument.Parse(File.ReadAllText(Config.ConfigFilePath));
+            var root = settings.RootElement;
             var paths = root.GetProperty("Paths");
             var gs = root.GetProperty("GSProSettings");
             var display = root.GetProperty("Display");
