@@ -22,7 +22,7 @@ public partial class ControlPanelWindow : Window
     private readonly StackPanel[] _pages;
     private JsonDocument? _currentConfig;
     private MainWindow? _kioskWindow;
-    private FirestoreService? _resetApi;
+    private FirestoreService? _firestoreService;
     private bool _kioskRunning;
     private bool _kioskStarting;
     private System.Windows.Threading.DispatcherTimer? _licenseTimer;
@@ -584,8 +584,8 @@ public partial class ControlPanelWindow : Window
         // values. A null message suppresses the confirmation box.
         SaveAllSettings(null);
         _kioskWindow = new MainWindow(true, this);
-        _resetApi = new FirestoreService(_kioskWindow);
-        _ = _resetApi.StartAsync();
+        _firestoreService = new FirestoreService(_kioskWindow);
+        _ = _firestoreService.StartAsync();
         _kioskWindow.Show();
         _kioskRunning = true;
         StartLicenseTimer();
@@ -609,8 +609,8 @@ public partial class ControlPanelWindow : Window
     public void OnKioskStopped()
     {
         _licenseTimer?.Stop();
-        _resetApi?.Stop();
-        _resetApi = null;
+        _firestoreService?.Stop();
+        _firestoreService = null;
         _kioskRunning = false;
         _kioskWindow = null;
         BtnStart.Content = "▶  START KIOSK";
