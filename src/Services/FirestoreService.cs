@@ -28,20 +28,20 @@ namespace GarraRex.Orchestrator.Services
                 {
                     // A missing credentials file ends the loop for good instead of retrying,
                     // leaving cloud reset off until restart.
-                    if (!File.Exists("C:\\ProgramData\\GolfSim\\firebase_credentials.json"))
+                    if (!File.Exists(Config.FirestoreCredentialsPath))
                     {
-                        Log.Fatal("CRITICAL: Firestore Credentials MISSING at {Path}. Cloud Reset DISABLED.", "C:\\ProgramData\\GolfSim\\firebase_credentials.json");
+                        Log.Fatal("CRITICAL: Firestore Credentials MISSING at {Path}. Cloud Reset DISABLED.", Config.FirestoreCredentialsPath);
                         break; 
                     }
 
                     // The Firestore client reads credentials from this variable, so it must be set
                     // before CreateAsync.
-                    Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", "C:\\ProgramData\\GolfSim\\firebase_credentials.json");
+                    Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", Config.FirestoreCredentialsPath);
                     _db = await FirestoreDb.CreateAsync("YOUR_FIREBASE_PROJECT_ID");
                     
                     Log.Information("Firestore connection established. Monitoring: {Field}", Config.FirestoreResetField);
 
-                    var docRef = _db.Collection("a_sim").Document("reset");
+                    var docRef = _db.Collection(Config.FirestoreCollection).Document(Config.FirestoreDocument);
                     // The callback runs on a listener thread, so UI work is marshalled to the
                     // dispatcher.
                     _listener = docRef.Listen(snapshot =>
