@@ -722,7 +722,7 @@ public partial class ControlPanelWindow : Window
                 },
                 Session = Kept(loaded, "Session", new { IdleTimeoutMinutes = 10, TrialMinutes = 60, WarningMinutes = 15, ExtendMinutes = 60, ExtendWarningMinutes = 90 }),
                 Reset = Kept(loaded, "Reset", new { GSProShutdownDelayMs = 5050, UneekorShutdownDelayMs = 921 }),
-                Security = Kept(loaded, "Security", new { EmergencyExitHotkey = "Ctrl+Shift+U" }),
+                Security = Kept(loaded, "Security", new { EmergencyExitHotkey = Config.AdminOverrideKeys }),
                 Watchdog = Kept(loaded, "Watchdog", new
                 {
                     ResetTime = "04:00",
@@ -816,7 +816,7 @@ public partial class ControlPanelWindow : Window
                         IdleTimeoutEnabled = ChkIdleTimeout.IsChecked ?? false,
                         IdleTimeoutMinutes = (CmbIdleMinutes.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "30 min"
                     },
-                    Security = new { EmergencyExitHotkey = "Ctrl+Shift+U" },
+                    Security = new { EmergencyExitHotkey = Config.AdminOverrideKeys },
                     Watchdog = new
                     {
                         ResetTime = "04:00",
