@@ -384,7 +384,7 @@ namespace GarraRex.Orchestrator.Services
                             {
                                 // The existing content is parsed only as a check: invalid JSON
                                 // throws, and that file is skipped instead of overwritten.
-                                var doc = JsonDocument.Parse(content);
+                                JsonDocument.Parse(content);
                                 var updated = JsonSerializer.Serialize(new
                                 {
                                     Resolution = resolution,
