@@ -122,7 +122,7 @@ public partial class ControlPanelWindow : Window
             }
         if (root.TryGetProperty("Startup", out var startup))
             {
-                if (startup.TryGetProperty("KioskOnStartup", out var kios)) ChkKioskOnStartup.IsChecked = kios.GetBoolean();
+                if (startup.TryGetProperty("KioskOnStartup", out var kiosk)) ChkKioskOnStartup.IsChecked = kiosk.GetBoolean();
                 if (startup.TryGetProperty("StartWithWindows", out var sww)) ChkStartWithWindows.IsChecked = sww.GetBoolean();
                 // Sync quick-access checkbox with startup setting
                 ChkAutoStart.IsChecked = ChkKioskOnStartup.IsChecked;
@@ -132,7 +132,7 @@ public partial class ControlPanelWindow : Window
                 if (sched.TryGetProperty("AutoResetEnabled", out var are)) ChkAutoReset.IsChecked = are.GetBoolean();
                 if (sched.TryGetProperty("AutoResetTime", out var art)) SelectComboItem(CmbResetHour, art.GetString() ?? "04:00");
                 if (sched.TryGetProperty("SleepEnabled", out var se)) ChkSleepEnabled.IsChecked = se.GetBoolean();
-                if (sched.TryGetProperty("SleepTime", out var st2)) SelectComboItem(CmbSleepHour, st2.GetString() ?? "22:00");
+                if (sched.TryGetProperty("SleepTime", out var st)) SelectComboItem(CmbSleepHour, st.GetString() ?? "22:00");
                 if (sched.TryGetProperty("SleepWakeTime", out var swt)) SelectComboItem(CmbSleepWakeHour, swt.GetString() ?? "08:00");
                 if (sched.TryGetProperty("RestartEnabled", out var re)) ChkRestartEnabled.IsChecked = re.GetBoolean();
                 if (sched.TryGetProperty("RestartTime", out var rt)) SelectComboItem(CmbRestartHour, rt.GetString() ?? "04:00");
